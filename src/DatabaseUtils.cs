@@ -67,7 +67,7 @@ namespace TScoreWebService
                     // The two deletes, two inserts and the status update commit together. Any
                     // failure rolls all of them back, so the panel is never marked ScoreOK without
                     // its scores.
-                    await using (var transaction = await conn.BeginTransactionAsync())
+                    await using (var transaction = conn.BeginTransaction())
                     {
                         try
                         {
@@ -234,7 +234,7 @@ namespace TScoreWebService
 
                     // The three deletes, three inserts and the status update form one unit. A
                     // failure in any of them leaves the earlier scores untouched.
-                    await using (var transaction = await conn.BeginTransactionAsync())
+                    await using (var transaction = conn.BeginTransaction())
                     {
                         try
                         {

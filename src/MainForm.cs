@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,7 +17,7 @@ namespace TScoreWebService
     /// <summary>
     /// Null while the service is stopped; it is built anew on each start.
     /// </summary>
-    private IHost? _webHost;
+    private IWebHost? _webHost;
     private bool _isRunning = false;
     // Controls, etc
     private TextBox txtPGServer;
@@ -118,7 +119,6 @@ namespace TScoreWebService
       this.txtPGServer.Location = new Point(10, 45);
       this.txtPGServer.Size = new Size(116, 27);
       this.txtPGServer.Font = new Font("Segoe UI", 11F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-      this.txtPGServer.PlaceholderText = "PostgreSQL host name or IP address";
       this.txtPGServer.TabIndex = 0;
 
       // txtPGDatabase
@@ -126,7 +126,6 @@ namespace TScoreWebService
       this.txtPGDatabase.Location = new Point(149, 45);
       this.txtPGDatabase.Size = new Size(315, 27);
       this.txtPGDatabase.Font = new Font("Segoe UI", 11F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-      this.txtPGDatabase.PlaceholderText = "Competition database name";
       this.txtPGDatabase.TabIndex = 1;
 
       // txtPGLogon
@@ -134,7 +133,6 @@ namespace TScoreWebService
       this.txtPGLogon.Location = new Point(486, 45);
       this.txtPGLogon.Size = new Size(116, 27);
       this.txtPGLogon.Font = new Font("Segoe UI", 11F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-      this.txtPGLogon.PlaceholderText = "PostgreSQL Username";
       this.txtPGLogon.TabIndex = 3;
 
       // txtPGPassword
@@ -392,26 +390,21 @@ namespace TScoreWebService
         // reading form controls.
         int port = (int)this.numPort.Value;
         string connectionString = Settings.Default.ConnectionString;
-        _webHost = Host.CreateDefaultBuilder()
-          .ConfigureWebHostDefaults(webBuilder =>
+        _webHost = WebHost.CreateDefaultBuilder()
+          .UseUrls($"http://0.0.0.0:{port}")
+          .ConfigureServices(services =>
           {
-            webBuilder.UseUrls($"http://0.0.0.0:{port}");
-            webBuilder.ConfigureServices(services =>
-            {
-              services.AddRouting();
-              services.AddControllers();
-              // Any service asking for a string receives the connection string.
-              services.AddSingleton(this);
-              services.AddSingleton(connectionString);
-            });
-            webBuilder.Configure(app =>
-            {
-              app.UseRouting();
-              app.UseEndpoints(endpoints =>
-              {
-                endpoints.MapControllers();
-              });
-            });
+            services.AddRouting();
+            services.AddMvcCore(options => options.InputFormatters.Insert(0, new JsonElementInputFormatter()))
+              .AddApplicationPart(typeof(MainForm).Assembly)
+              .AddJsonFormatters();
+            // Any service asking for a string receives the connection string.
+            services.AddSingleton(this);
+            services.AddSingleton(connectionString);
+          })
+          .Configure(app =>
+          {
+            app.UseMvc();
           })
           .Build();
         await _webHost.StartAsync();

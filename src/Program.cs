@@ -8,7 +8,6 @@ namespace TScoreWebService
     [STAThread]
     static void Main()
     {
-      Application.SetHighDpiMode(HighDpiMode.SystemAware);
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
       Application.Run(new MainForm());
