@@ -14,7 +14,7 @@ namespace TScoreWebService
         /// values. A shorter array throws inside the try, so everything written so far is rolled
         /// back.
         /// </summary>
-        public static async void SaveIndToTScore(MainForm mainForm, int panel, int entrant, int round, int[] HDScores, int[] ToFs, double ToF, int moves, string fullName)
+        public static async Task SaveIndToTScore(MainForm mainForm, int panel, int entrant, int round, int[] HDScores, int[] ToFs, double ToF, int moves, string fullName)
         {
             // Improved code - look up panel first, then lookup entrant 
             bool usePanelLookup = true;
@@ -184,7 +184,7 @@ namespace TScoreWebService
         /// panel is then marked ScoreOK for all three status columns. Sync, HDScores and HDScore2
         /// must each hold at least ten values, or the whole save rolls back.
         /// </summary>
-        public static async void SaveSynToTScore(MainForm mainForm, int panel, int entrant, int round, int[] HDScores, int[] HDScore2, int[] Sync, double scoreSyn, int moves, string fullName)
+        public static async Task SaveSynToTScore(MainForm mainForm, int panel, int entrant, int round, int[] HDScores, int[] HDScore2, int[] Sync, double scoreSyn, int moves, string fullName)
         {
             // Improved code - look up panel first, then lookup entrant 
             bool usePanelLookup = true;

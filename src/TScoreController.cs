@@ -165,7 +165,7 @@ namespace TScoreWebService
                     }
 
                     // Save to tscore database
-                    DatabaseUtils.SaveIndToTScore(_mainForm, panel, competitorId, round, HDValues, ToFValues,
+                    await DatabaseUtils.SaveIndToTScore(_mainForm, panel, competitorId, round, HDValues, ToFValues,
                                                   time, length, fullName);
 
                     _mainForm.LogMessage($"Individual: {length} elements, ToF: {time:F3}s, HD: {compDistance:F2}", Color.Cyan);
@@ -217,10 +217,20 @@ namespace TScoreWebService
                     }
 
                     // Save to tscore database
-                    DatabaseUtils.SaveSynToTScore(_mainForm, panel, competitorId, round, HDValues, HDValues2,
+                    await DatabaseUtils.SaveSynToTScore(_mainForm, panel, competitorId, round, HDValues, HDValues2,
                                                   Score, scoreValue, length, fullName);
 
                     _mainForm.LogMessage($"  Synchronized: {length} elements ({effectiveCount} effective), Score: {scoreValue:F2}", Color.Cyan);
+                }
+
+                // Kept whole, so that GET routineresult can return the latest confirmed result
+                await using (var conn = new NpgsqlConnection(_connectionString))
+                {
+                    await conn.OpenAsync();
+                    using var insert = new NpgsqlCommand("INSERT INTO routines (full_result, maturity) VALUES (@full_result, @maturity)", conn);
+                    insert.Parameters.AddWithValue("full_result", rawString);
+                    insert.Parameters.AddWithValue("maturity", maturity);
+                    await insert.ExecuteNonQueryAsync();
                 }
 
                 return NoContent();
