@@ -48,7 +48,7 @@ namespace TScoreWebService
                             entrant = Convert.ToInt32(lookupPanelReader[0]);
                             round = Convert.ToInt32(lookupPanelReader[1]);
                             // A null name from the database keeps the name the caller passed in.
-                            fullName = Convert.ToString(lookupPanelReader[3]) ?? fullName;
+                            fullName = lookupPanelReader[3] as string ?? fullName;
                             var status = lookupPanelReader[2];
                         }
                         lookupPanelReader.Close();
@@ -216,7 +216,7 @@ namespace TScoreWebService
                             entrant = Convert.ToInt32(lookupPanelReader[0]);
                             round = Convert.ToInt32(lookupPanelReader[1]);
                             // A null name from the database keeps the caller's fullName.
-                            fullName = Convert.ToString(lookupPanelReader[3]) ?? fullName;
+                            fullName = lookupPanelReader[3] as string ?? fullName;
                             var status = lookupPanelReader[2];
                         }
                         lookupPanelReader.Close();
