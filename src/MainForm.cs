@@ -369,6 +369,8 @@ namespace TScoreWebService
 
     private async void BtnStartStop_Click(object sender, EventArgs e)
     {
+      // Disabled until this start or stop ends, so a second click cannot start a second host.
+      this.btnStartStop.Enabled = false;
       if (_isRunning)
       {
         await StopService();
@@ -377,6 +379,7 @@ namespace TScoreWebService
       {
         await StartService();
       }
+      this.btnStartStop.Enabled = true;
     }
 
     private async Task StartService()
@@ -427,6 +430,9 @@ namespace TScoreWebService
       }
       catch (Exception ex)
       {
+        // A host that failed to start is disposed, so nothing it built stays held.
+        _webHost?.Dispose();
+        _webHost = null;
         LogMessage("Failed to start service: " + ex.Message, Color.Red);
         MessageBox.Show($"Failed to start service:\n{ex.Message}", "Error",
           MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -490,7 +496,10 @@ namespace TScoreWebService
     {
       if (_isRunning)
       {
+        // Closing waits for the service to stop, then closes again with the service stopped.
+        e.Cancel = true;
         await StopService();
+        this.Close();
       }
     }
 
