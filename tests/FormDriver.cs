@@ -77,10 +77,10 @@ namespace TScoreWebService.Tests
       }
     }
 
-    /// <summary>Types this machine's test database and a free port in, then clicks Start Service.</summary>
-    public int StartService()
+    /// <summary>Types this machine's test database (or the server given) and a free port in, then clicks Start Service.</summary>
+    public int StartService(string? server = null)
     {
-      Type("txtPGServer", DbServer);
+      Type("txtPGServer", server ?? DbServer);
       Type("txtPGDatabase", DbName);
       var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
       listener.Start();

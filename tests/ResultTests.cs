@@ -21,6 +21,13 @@ namespace TScoreWebService.Tests
       $"\"timeOfFlightInSeconds\":3.5,\"horizontalDisplacement\":0.2,\"elementCount\":{count},\"elements\":[" +
       string.Join(",", Enumerable.Range(1, count).Select(i => $"{{\"timeOfFlightInSeconds\":{i * 0.5},\"horizontalDisplacement\":0.2}}")) + "]}}";
 
+    private static string Synchronized()
+    {
+      string element = "{\"synchronizedScore\":0.1,\"horizontalDisplacementTrampoline1\":0.2,\"horizontalDisplacementTrampoline2\":0.3}";
+      return "{\"type\":\"synchronized\",\"maturity\":\"provisional\",\"synchronizedResult\":{\"meta\":{\"Panel\":\"1\"}," +
+        $"\"synchronizedScore\":8.5,\"effectiveElementCount\":2,\"elementCount\":2,\"elements\":[{element},{element}]}}}}";
+    }
+
     private static List<string> Scores() =>
       FormDriver.Sql("SELECT judge, tof, d1, d2, d3, d10, d11 FROM Scores WHERE entrant = $1 AND round = $2 AND panel = $3 ORDER BY judge", -12, 2, 1);
 
@@ -46,12 +53,22 @@ namespace TScoreWebService.Tests
     {
       using var app = new FormDriver();
       int port = app.StartService();
-      string element = "{\"synchronizedScore\":0.1,\"horizontalDisplacementTrampoline1\":0.2,\"horizontalDisplacementTrampoline2\":0.3}";
-      string json = "{\"type\":\"synchronized\",\"maturity\":\"provisional\",\"synchronizedResult\":{\"meta\":{\"Panel\":\"1\"}," +
-        $"\"synchronizedScore\":8.5,\"effectiveElementCount\":2,\"elementCount\":2,\"elements\":[{element},{element}]}}}}";
-      Assert.Equal(HttpStatusCode.NoContent, (await FormDriver.Post(port, "routineresult", json)).StatusCode);
+      Assert.Equal(HttpStatusCode.NoContent, (await FormDriver.Post(port, "routineresult", Synchronized())).StatusCode);
       Assert.Equal(new[] { "7,,8,8,-1,-1,", "8,,7,7,-1,-1,", "200,8.5,90,90,-1,-1,2" }, Scores());
       Assert.Equal(new[] { "ScoreOK,ScoreOK,ScoreOK" }, Status());
+    }
+
+    [Fact]
+    public async Task UnreachableDatabaseFailsTheResultAndLogsNoSummary()
+    {
+      using var app = new FormDriver();
+      int port = app.StartService(server: "127.0.0.1:1");
+      Assert.Equal(HttpStatusCode.BadRequest, (await FormDriver.Post(port, "routineresult", Individual(2))).StatusCode);
+      Assert.Equal(HttpStatusCode.BadRequest, (await FormDriver.Post(port, "routineresult", Synchronized())).StatusCode);
+      app.WaitForLog("Error saving result: Failed to connect to 127.0.0.1:1");
+      // The failed save reaches the request's own error handling, before the summary line.
+      Assert.DoesNotContain("Individual:", app.Log);
+      Assert.DoesNotContain("Synchronized:", app.Log);
     }
 
     [Fact]
