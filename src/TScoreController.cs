@@ -98,9 +98,9 @@ namespace TScoreWebService
         [HttpPost("routineresult")]
         public async Task<IActionResult> PostRoutineResult([FromBody] JsonElement result)
         {
-            string cName = "no first name";
-            string dName = "no last name";
-            string fullName = cName + " " + dName;
+            string firstName = "no first name";
+            string lastName = "no last name";
+            string fullName = firstName + " " + lastName;
 
             int competitorId = 0;
             int panel = 1;
@@ -127,9 +127,9 @@ namespace TScoreWebService
                     // Meta
                     if (ind.TryGetProperty("meta", out var indHeader))
                     {
-                        cName = indHeader.GetStringOrDefault("firstName", "no first name");
-                        dName = indHeader.GetStringOrDefault("lastName", "no last name");
-                        fullName = indHeader.GetStringOrDefault("Name", cName + " " + dName);
+                        firstName = indHeader.GetStringOrDefault("firstName", "no first name");
+                        lastName = indHeader.GetStringOrDefault("lastName", "no last name");
+                        fullName = indHeader.GetStringOrDefault("Name", firstName + " " + lastName);
                         string club = indHeader.GetStringOrDefault("Club", "no club");
                         string round_ = indHeader.GetStringOrDefault("Round", "0");
                         string panel_ = indHeader.GetStringOrDefault("Panel", Settings.Default.Panel.ToString());
@@ -175,9 +175,9 @@ namespace TScoreWebService
                 {
                     if (syn.TryGetProperty("meta", out var synHeader))
                     {
-                        cName = synHeader.GetStringOrDefault("firstName", "no first name");
-                        dName = synHeader.GetStringOrDefault("lastName", "no last name");
-                        fullName = synHeader.GetStringOrDefault("Name", cName + " " + dName);
+                        firstName = synHeader.GetStringOrDefault("firstName", "no first name");
+                        lastName = synHeader.GetStringOrDefault("lastName", "no last name");
+                        fullName = synHeader.GetStringOrDefault("Name", firstName + " " + lastName);
                         string club = synHeader.GetStringOrDefault("Club", "no club");
                         string round_ = synHeader.GetStringOrDefault("Round", "0");
                         string panel_ = synHeader.GetStringOrDefault("Panel", Settings.Default.Panel.ToString());
