@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 using Npgsql;
 
@@ -31,7 +30,7 @@ namespace TScoreWebService
             }
             catch (Exception ex)
             {
-                _mainForm.LogMessage($"Error processing meta: {ex.Message}", System.Drawing.Color.Red);
+                _mainForm.LogMessage($"Error processing meta: {ex.Message}", Color.Red);
                 return StatusCode(500, ex.Message);
             }
         }
