@@ -20,9 +20,7 @@ namespace TScoreWebService
             bool usePanelLookup = true;
 
             // If we only have a panel number, look it up
-            string ConnectionString = Settings.Default.ConnectionString;
-
-            await using (NpgsqlConnection conn = new NpgsqlConnection(ConnectionString))
+            await using (NpgsqlConnection conn = new NpgsqlConnection(Settings.Default.ConnectionString))
             {
 
                 await conn.OpenAsync();
@@ -49,7 +47,6 @@ namespace TScoreWebService
                             round = Convert.ToInt32(lookupPanelReader[1]);
                             // A null name from the database keeps the name the caller passed in.
                             fullName = lookupPanelReader[3] as string ?? fullName;
-                            var status = lookupPanelReader[2];
                         }
                         lookupPanelReader.Close();
                     }
@@ -190,9 +187,7 @@ namespace TScoreWebService
             bool usePanelLookup = true;
 
             // If we only have a panel number, look it up
-            string ConnectionString = Settings.Default.ConnectionString;
-
-            await using (NpgsqlConnection conn = new NpgsqlConnection(ConnectionString))
+            await using (NpgsqlConnection conn = new NpgsqlConnection(Settings.Default.ConnectionString))
             {
 
                 await conn.OpenAsync();
@@ -217,7 +212,6 @@ namespace TScoreWebService
                             round = Convert.ToInt32(lookupPanelReader[1]);
                             // A null name from the database keeps the caller's fullName.
                             fullName = lookupPanelReader[3] as string ?? fullName;
-                            var status = lookupPanelReader[2];
                         }
                         lookupPanelReader.Close();
                     }
