@@ -60,9 +60,8 @@ namespace TScoreWebService
                 }
                 else
                 {
-                    string jsonString = result.ToString()!;
                     _mainForm.LogMessage("Returned most recent confirmed result");
-                    return Content(jsonString, "application/json");
+                    return Content(result.ToString()!, "application/json");
                 }
             }
             catch (Exception ex)
@@ -130,11 +129,9 @@ namespace TScoreWebService
                         lastName = indHeader.GetStringOrDefault("lastName", "no last name");
                         fullName = indHeader.GetStringOrDefault("Name", firstName + " " + lastName);
                         string club = indHeader.GetStringOrDefault("Club", "no club");
-                        string round_ = indHeader.GetStringOrDefault("Round", "0");
-                        string panel_ = indHeader.GetStringOrDefault("Panel", Settings.Default.Panel.ToString());
                         competitorId = Convert.ToInt32(indHeader.GetStringOrDefault("Entrant", "0000"));
-                        panel = Convert.ToInt32(panel_);
-                        round = Convert.ToInt32(round_);
+                        panel = Convert.ToInt32(indHeader.GetStringOrDefault("Panel", Settings.Default.Panel.ToString()));
+                        round = Convert.ToInt32(indHeader.GetStringOrDefault("Round", "0"));
                     }
 
                     double time = ind.GetProperty("timeOfFlightInSeconds").GetDouble();
@@ -178,11 +175,9 @@ namespace TScoreWebService
                         lastName = synHeader.GetStringOrDefault("lastName", "no last name");
                         fullName = synHeader.GetStringOrDefault("Name", firstName + " " + lastName);
                         string club = synHeader.GetStringOrDefault("Club", "no club");
-                        string round_ = synHeader.GetStringOrDefault("Round", "0");
-                        string panel_ = synHeader.GetStringOrDefault("Panel", Settings.Default.Panel.ToString());
                         competitorId = Convert.ToInt32(synHeader.GetStringOrDefault("Entrant", "0000"));
-                        panel = Convert.ToInt32(panel_);
-                        round = Convert.ToInt32(round_);
+                        panel = Convert.ToInt32(synHeader.GetStringOrDefault("Panel", Settings.Default.Panel.ToString()));
+                        round = Convert.ToInt32(synHeader.GetStringOrDefault("Round", "0"));
                     }
 
                     double scoreValue = syn.GetProperty("synchronizedScore").GetDouble();
