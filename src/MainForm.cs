@@ -309,8 +309,8 @@ namespace TScoreWebService
       this.txtPGPassword.Text = Settings.Default.PGPassword;
       // NumericUpDown throws if a stored value lies outside its range: 1–65535 for the port, 1–8
       // for the panel.
-      this.numPort.Value = (decimal)Settings.Default.ServicePort;
-      this.numPanel.Value = (decimal)Settings.Default.Panel;
+      this.numPort.Value = Settings.Default.ServicePort;
+      this.numPanel.Value = Settings.Default.Panel;
     }
 
     private void Save()

@@ -60,12 +60,12 @@ namespace TScoreWebService
                         Panel = settings.Panel;
                         Round = settings.Round;
 
-                        mainForm.LogMessage($"Settings loaded ok");
+                        mainForm.LogMessage("Settings loaded ok");
                     }
                 }
                 else
                 {
-                    mainForm.LogMessage($"No saved settings found, using defaults");
+                    mainForm.LogMessage("No saved settings found, using defaults");
                     // Set defaults
                     ConnectionString = "";
                     PGServer = "192.168.1.2";
